@@ -7,5 +7,6 @@ public enum MediaKind
 {
     Photo,
     Raw,
-    Video
+    Video,
+    Animation
 }

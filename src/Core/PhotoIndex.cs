@@ -56,6 +56,9 @@ public sealed class PhotoIndex : IDisposable
     private readonly SqliteConnection db;
     private readonly object gate = new();
 
+    // Microsoft.Data.Sqlite.Core brings no provider of its own: the e_sqlite3 one is set once.
+    static PhotoIndex() => SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlite3());
+
     public PhotoIndex(string file)
     {
         // Without pooling, disposing the connection releases the database file.

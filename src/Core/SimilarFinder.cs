@@ -28,7 +28,7 @@ public static class SimilarFinder
     /// <summary>
     /// Returns groups of similar photos (at least two each), best-quality-first.
     /// <paramref name="scene"/> loads a photo's embedding; only consulted for
-    /// <see cref="SimilarMode.Scene"/>.
+    /// <see cref="SimilarMode.SameScene"/>.
     /// </summary>
     public static List<List<IndexedPhoto>> Find(
         IReadOnlyList<IndexedPhoto> photos,
@@ -58,7 +58,7 @@ public static class SimilarFinder
                 fraction.Report(1.0 - Math.Pow((double)(n - r) / n, 2)); // ease out, hover near the end
         }
 
-        if (mode == SimilarMode.Identical)
+        if (mode == SimilarMode.NearDuplicate)
         {
             // Photos without a hash get 0 only to keep indexes aligned; the has array keeps them
             // out of every comparison.
@@ -104,7 +104,7 @@ public static class SimilarFinder
         return Enumerable.Range(0, photos.Count)
             .GroupBy(uf.Find)
             .Where(g => g.Count() > 1)
-            .Select(g => g.OrderByDescending(Quality).ThenBy(i => photos[i].Path.Length)
+            .Select(g => g.OrderByDescending(i => Quality(photos[i])).ThenBy(i => photos[i].Path.Length)
                           .Select(i => photos[i]).ToList())
             .OrderByDescending(g => g.Count)
             .ThenByDescending(g => g.Sum(p => p.Size))

@@ -239,39 +239,10 @@ public sealed class SortEngine
         return found;
     }
 
-    /// <summary>
-    /// Lists files depth first and unsorted. Unlike <c>SearchOption.AllDirectories</c> this skips
-    /// folders that are both hidden and system, reports a folder it can't read and carries on,
-    /// and does not follow links.
-    /// </summary>
-    private IEnumerable<FileInfo> Walk(string root, bool recurse, Func<string, bool> skipDir, CancellationToken ct)
-    {
-        var stack = new Stack<string>();
-        stack.Push(root);
-        while (stack.Count > 0)
-        {
-            ct.ThrowIfCancellationRequested();
-            var dir = stack.Pop();
-            FileSystemInfo[] entries;
-            try { entries = new DirectoryInfo(dir).GetFileSystemInfos(); }
-            catch (Exception e) { Emit(SortStatus.Warning, dir, null, "Can't read folder: " + e.Message); continue; }
-            foreach (var e in entries)
-            {
-                if (e is DirectoryInfo sub)
-                {
-                    if (!recurse) continue;
-                    var a = sub.Attributes;
-                    // Links are skipped so a junction can't lead the walk into a loop or out of
-                    // the tree.
-                    if (PathUtil.IsLink(sub) || ((a & FileAttributes.Hidden) != 0 && (a & FileAttributes.System) != 0)) continue;
-                    if (skipDir(sub.FullName)) continue;
-                    stack.Push(sub.FullName);
-                }
-                else if (e is FileInfo f)
-                    yield return f;
-            }
-        }
-    }
+    /// <summary>The source or destination tree; a folder it can't read is reported and skipped.</summary>
+    private IEnumerable<FileInfo> Walk(string root, bool recurse, Func<string, bool> skipDir, CancellationToken ct) =>
+        PathUtil.EnumerateFiles(root, recurse, true, ct, skipDir,
+            (dir, e) => Emit(SortStatus.Warning, dir, null, "Can't read folder: " + e.Message));
 
     private void Process(FileInfo f, CancellationToken ct)
     {
@@ -376,7 +347,7 @@ public sealed class SortEngine
                                                            : PathUtil.Relative(src, dupOf);
         switch (o.Duplicates)
         {
-            case DuplicateAction.Leave:
+            case DuplicateAction.Skip:
                 Emit(SortStatus.Duplicate, f.FullName, null, "left in place, same as " + original);
                 return;
             case DuplicateAction.Recycle:

@@ -129,7 +129,7 @@ internal sealed class PathPicker : TableLayoutPanel
         Margin = new Padding(0);
 
         input = new InputBox(placeholder) { Dock = DockStyle.Fill, Margin = new Padding(0, 1, 8, 1) };
-        var browse = new ModernButton("Browse", ButtonKind.Secondary, Icons.Folder) { Margin = new Padding(0) };
+        var browse = new ModernButton("Browse", ButtonKind.Secondary, Glyph.Folder) { Margin = new Padding(0) };
         browse.Click += (_, _) => Browse();
         Controls.Add(input, 0, 0);
         Controls.Add(browse, 1, 0);
@@ -413,7 +413,7 @@ internal sealed class StarRating : Control
         {
             var on = i < shown;
             var color = !Enabled ? Theme.TextDim : on ? Theme.Warning : Theme.TextDim;
-            TextRenderer.DrawText(g, on ? Icons.StarFill : Icons.Star, font, new Rectangle((int)(i * Cell), 0, (int)Cell, Height),
+            TextRenderer.DrawText(g, on ? Glyph.StarFill : Glyph.Star, font, new Rectangle((int)(i * Cell), 0, (int)Cell, Height),
                 color, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
         }
         // hint text for special states
@@ -609,10 +609,10 @@ internal sealed class MessageDialog : Form
         // to the info style.
         var (icon, color) = tone switch
         {
-            DialogTone.Success => (Icons.Success, Theme.Success),
-            DialogTone.Warning => (Icons.Warn, Theme.Warning),
-            DialogTone.Danger => (Icons.Warn, Theme.Danger),
-            _ => (Icons.Info, Theme.Accent2)
+            DialogTone.Success => (Glyph.Check, Theme.Success),
+            DialogTone.Warning => (Glyph.Warning, Theme.Warning),
+            DialogTone.Danger => (Glyph.Warning, Theme.Danger),
+            _ => (Glyph.Info, Theme.Accent2)
         };
 
         var body = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, RowCount = 3, Dock = DockStyle.Fill };

@@ -78,7 +78,7 @@ internal sealed class HelpTopic
             else if (line.StartsWith("- ", StringComparison.Ordinal))
                 blocks.Add(new HelpBlock(HelpBlockKind.Bullet, line[2..]));
             else if (line.StartsWith("> ", StringComparison.Ordinal))
-                blocks.Add(new HelpBlock(HelpBlockKind.Note, line[2..]));
+                blocks.Add(new HelpBlock(HelpBlockKind.Tip, line[2..]));
             else if (line.StartsWith("! ", StringComparison.Ordinal))
                 blocks.Add(new HelpBlock(HelpBlockKind.Warning, line[2..]));
             else if (line.StartsWith("| ", StringComparison.Ordinal))

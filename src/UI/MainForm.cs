@@ -194,7 +194,7 @@ internal sealed class MainForm : Form
             e.Cancel = true;
             bool stop = MessageDialog.Confirm(this, "A sort is running",
                 "Stop it and close SortMyPics? The file being processed right now is finished first; nothing is left half-moved.",
-                "Stop and close", destructive: false);
+                "Stop and close", danger: false);
             if (!stop)
             {
                 return;

@@ -165,7 +165,7 @@ internal sealed class PhotoViewer : Form
         {
             // The lease is held only while decoding and is disposed as soon as the bitmap is
             // produced.
-            using var lease = CloudFiles.Fetch(path, CancellationToken.None, keepLocal: true);
+            using var lease = CloudFiles.Fetch(path, CancellationToken.None, true);
             // If the file type can't be decoded, or decoding returns null, the shell thumbnail at
             // up to 4096 px is used instead. A faulted task leaves bmp null, and the view then
             // shows the error message.

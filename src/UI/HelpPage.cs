@@ -1,0 +1,2 @@
+namespace SortMyPics.UI;
+internal sealed class HelpPage : Control { }

@@ -1,0 +1,105 @@
+"""Stand-ins for the YuNet face detector (face_detection_yunet_2023mar.onnx) and the SFace face
+recogniser (face_recognition_sface_2021dec.onnx) that FaceEngine (src/Core/FaceModels.cs) embeds.
+They are NOT face models: they compute their answers from the pixels with a few fixed ops, with the
+same input/output names, shapes and layouts as the real ones.
+
+Detector ("input" 1x3x640x640 BGR 0-255): a soft mask of bright pixels (luminance > 0.5). For each
+cell at strides 8/16/32, cls = the mask is bright in a 2x2-cell square at the cell centre,
+obj = it is dark in the 6x6-cell window around that square, so a bright disc on a dark ground
+(diameter ~2-4 cells, i.e. ~15-125 px of the 640 input) scores ~1 and other pictures ~0.
+The box is centred on the bright pixels' centroid in that window with the side of a disc of the
+same area; the five landmarks sit at fixed places in that box (the 112x112 alignment template
+scaled so the crop spans 1.2 disc diameters).
+Recogniser ("data" 1x3x112x112 RGB 0-255 -> "fc1" 1x128): the luminance of the aligned crop's
+inner 64x64 (inside the disc), averaged to 8x16 cells, minus its mean. FaceEngine L2-normalises it.
+
+Run with Debian's onnx: /usr/bin/python3 make_models.py (writes the two .onnx files beside it).
+"""
+import os
+import numpy as np
+from onnx import TensorProto, checker, helper, numpy_helper, save
+
+HERE = os.path.dirname(os.path.abspath(__file__))
+DET, GAIN, CROP = 640, 25.0, 1.2
+TEMPLATE = np.array([[38.2946, 51.6963], [73.5318, 51.5014], [56.0252, 71.7366],
+                     [41.5493, 92.3655], [70.7299, 92.2041]], np.float32)
+
+
+class Graph:
+    def __init__(self):
+        self.nodes, self.inits, self.n = [], [], 0
+
+    def const(self, value):
+        self.n += 1
+        name = f"c{self.n}"
+        self.inits.append(numpy_helper.from_array(np.asarray(value, np.float32 if np.asarray(value).dtype.kind == "f" else np.int64), name))
+        return name
+
+    def op(self, kind, *inputs, out=None, **attrs):
+        self.n += 1
+        out = out or f"t{self.n}"
+        self.nodes.append(helper.make_node(kind, list(inputs), [out], **attrs))
+        return out
+
+    def save(self, name, inp, outs):
+        graph = helper.make_graph(self.nodes, name, [inp], outs, self.inits)
+        model = helper.make_model(graph, opset_imports=[helper.make_opsetid("", 13)], producer_name="make_models.py")
+        model.ir_version = 7
+        checker.check_model(model)
+        save(model, os.path.join(HERE, name))
+
+
+def detector():
+    g = Graph()
+    # Soft bright mask: sigmoid(20 * (luminance/255 - 0.5)), channels are B, G, R.
+    lum = np.array([0.114, 0.587, 0.299], np.float32).reshape(1, 3, 1, 1) * 20 / 255
+    mask = g.op("Sigmoid", g.op("Conv", "input", g.const(lum), g.const([-10.0])))
+    centres = np.arange(DET, dtype=np.float32) + 0.5
+    mx = g.op("Mul", mask, g.const(centres.reshape(1, 1, 1, DET)))
+    my = g.op("Mul", mask, g.const(centres.reshape(1, 1, DET, 1)))
+    stack = g.op("Concat", mask, mx, my, axis=1)
+    # Landmark offsets from the box centre, per unit of disc radius.
+    kp = ((TEMPLATE - 56) / 56 * CROP).reshape(1, 10, 1, 1)
+    outs = []
+    for s in (8, 16, 32):
+        n = DET // s
+        pool = lambda x, k: g.op("AveragePool", x, kernel_shape=[k * s, k * s], strides=[s, s],
+                                 pads=[k * s // 2 - s // 2] * 2 + [k * s // 2 + s // 2 - s] * 2, count_include_pad=1)
+        # Windows are centred on the cell centre ((col + 0.5) * s): 2x2 cells and 6x6 cells.
+        centre = pool(mask, 2)
+        window = pool(stack, 6)
+        m6, ax, ay = (g.op("Slice", window, g.const([c]), g.const([c + 1]), g.const([1])) for c in range(3))
+        ring = g.op("Sub", g.op("Mul", m6, g.const(36 / 32)), g.op("Mul", centre, g.const(4 / 32)))
+        cls = g.op("Sigmoid", g.op("Mul", g.op("Sub", centre, g.const(0.7)), g.const(GAIN)))
+        obj = g.op("Sigmoid", g.op("Mul", g.op("Sub", g.const(0.25), ring), g.const(GAIN)))
+        area = g.op("Add", m6, g.const(1e-6))
+        grid = np.arange(n, dtype=np.float32) * s
+        dx = g.op("Div", g.op("Sub", g.op("Div", ax, area), g.const(grid.reshape(1, 1, 1, n))), g.const(float(s)))
+        dy = g.op("Div", g.op("Sub", g.op("Div", ay, area), g.const(grid.reshape(1, 1, n, 1))), g.const(float(s)))
+        # Radius in cells of a disc with the window's bright area (36 s^2 * mean); box side 2r.
+        r = g.op("Sqrt", g.op("Mul", area, g.const(36 / np.pi)))
+        logw = g.op("Log", g.op("Mul", r, g.const(2.0)))
+        kps = g.op("Add", g.op("Concat", *[dx, dy] * 5, axis=1), g.op("Mul", r, g.const(kp)))
+        flat = lambda x, c: g.op("Reshape", g.op("Transpose", x, perm=[0, 2, 3, 1]), g.const([1, n * n, c]))
+        outs += [(g.op("Reshape", cls, g.const([1, n * n, 1]), out=f"cls_{s}"), n, 1),
+                 (g.op("Reshape", obj, g.const([1, n * n, 1]), out=f"obj_{s}"), n, 1),
+                 (g.op("Identity", flat(g.op("Concat", dx, dy, logw, logw, axis=1), 4), out=f"bbox_{s}"), n, 4),
+                 (g.op("Identity", flat(kps, 10), out=f"kps_{s}"), n, 10)]
+    inp = helper.make_tensor_value_info("input", TensorProto.FLOAT, [1, 3, DET, DET])
+    g.save("face_detection_yunet_2023mar.onnx", inp,
+           [helper.make_tensor_value_info(name, TensorProto.FLOAT, [1, n * n, c]) for name, n, c in outs])
+
+
+def recognizer():
+    g = Graph()
+    lum = np.array([0.299, 0.587, 0.114], np.float32).reshape(1, 3, 1, 1) / 255  # channels R, G, B
+    y = g.op("Conv", "data", g.const(lum))
+    inner = g.op("Slice", y, g.const([24, 24]), g.const([88, 88]), g.const([2, 3]))
+    cells = g.op("Flatten", g.op("AveragePool", inner, kernel_shape=[8, 4], strides=[8, 4]), axis=1)
+    g.op("Sub", cells, g.op("ReduceMean", cells, axes=[1], keepdims=1), out="fc1")
+    inp = helper.make_tensor_value_info("data", TensorProto.FLOAT, [1, 3, 112, 112])
+    g.save("face_recognition_sface_2021dec.onnx", inp, [helper.make_tensor_value_info("fc1", TensorProto.FLOAT, [1, 128])])
+
+
+detector()
+recognizer()
