@@ -38,8 +38,18 @@ namespace System.Windows.Forms
 
 namespace System.Numerics
 {
-    internal static class VectorCompat
+    internal static class NumericsCompat
     {
+        extension(BitOperations)
+        {
+            public static int PopCount(ulong value)
+            {
+                int count = 0;
+                for (; value != 0; value &= value - 1) count++;
+                return count;
+            }
+        }
+
         extension(Vector)
         {
             public static float Sum(Vector<float> v) => Vector.Dot(v, Vector<float>.One);
@@ -51,6 +61,11 @@ namespace System
 {
     internal static class EnvironmentCompat
     {
+        extension(System.Threading.Tasks.Task task)
+        {
+            public bool IsCompletedSuccessfully => task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion;
+        }
+
         extension(Environment)
         {
             public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;

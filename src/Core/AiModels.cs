@@ -112,10 +112,10 @@ public static class AiModels
         // progress still moves toward 1; the Math.Min below caps it if more bytes arrive than
         // expected.
         var total = response.Content.Headers.ContentLength ?? SceneBytes;
-        await using var src = await response.Content.ReadAsStreamAsync(ct);
+        using var src = await response.Content.ReadAsStreamAsync(ct);
         // The write stream is closed by the end of this block, before Install hashes and moves the
         // file, so the hash covers every byte and the file isn't still held open when it's moved.
-        await using (var dst = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
+        using (var dst = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
         {
             var buffer = new byte[64 * 1024];
             long done = 0;

@@ -63,7 +63,7 @@ public static class TagIO
 
         // Formats that cannot be edited here, and files whose tags failed to load, still get their date
         // the same way Sort reads it rather than pretending there is none.
-        var m = DateExtractor.Read(path);
+        var m = DateExtractor.Read(path, minYear: 1801); // the same cutoff as AsDate
         t.DateTaken = m.Date;
         t.Make = m.Make ?? "";
         t.Model = m.Model ?? "";
@@ -124,7 +124,7 @@ public static class TagIO
 
         // Stored keywords are split only on ';', while Apply also splits on ','.
         var existing = (Str(ImageFile.FromFile(path, Encoding.UTF8).Properties, ExifTag.XPKeywords) ?? "")
-            .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split(';').Select(k => k.Trim()).Where(k => k.Length > 0)
             .ToList();
 
         // Distinct also drops repeats inside the request, so "Cat", "cat" adds "Cat" once.
@@ -173,7 +173,7 @@ public static class TagIO
         // Adding Length - 1 steps back one place without a negative modulus: counter-clockwise
         // from 1 (index 0) gives index 3, which is 8.
         int next = ring[(at + (clockwise ? 1 : ring.Length - 1)) % ring.Length];
-        Rewrite(path, preserveModified, p => p.Set(ExifTag.Orientation, (Orientation)(ushort)next));
+        Rewrite(path, preserveModified, p => p.Set(ExifTag.Orientation, (ExifLibrary.Orientation)(ushort)next));
     }
 
     private static void Rewrite(string path, bool preserveModified, Action<ExifPropertyCollection<ExifProperty>> edit)
@@ -275,7 +275,7 @@ public static class TagIO
             case TagField.Subject: SetXp(p, ExifTag.XPSubject, s!); break;
             case TagField.Keywords:
                 // Either ';' or ',' separates keywords; repeats are dropped regardless of case.
-                var seen = (s ?? "").Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                var seen = (s ?? "").Split(';', ',').Select(k => k.Trim()).Where(k => k.Length > 0)
                     .Distinct(StringComparer.OrdinalIgnoreCase);
                 SetXp(p, ExifTag.XPKeywords, string.Join("; ", seen));
                 break;
@@ -356,7 +356,7 @@ public static class TagIO
     /// <summary>The edit box's own text for a fix, in decimal degrees to six places, or "" if there is no fix.</summary>
     public static string FormatGps(double? lat, double? lon) =>
         lat is { } la && lon is { } lo
-            ? string.Create(CultureInfo.InvariantCulture, $"{la:0.######}, {lon:0.######}")
+            ? FormattableString.Invariant($"{la:0.######}, {lon:0.######}")
             : "";
 
     /// <summary>Parses "lat, lon" in decimal degrees as <see cref="FormatGps"/> writes it; commas,

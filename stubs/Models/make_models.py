@@ -20,7 +20,7 @@ import numpy as np
 from onnx import TensorProto, checker, helper, numpy_helper, save
 
 HERE = os.path.dirname(os.path.abspath(__file__))
-DET, GAIN, CROP = 640, 25.0, 1.2
+DET, GAIN, CROP, WIN, LIT, DARK = 640, 25.0, 1.2, 7, 0.7, 0.3
 TEMPLATE = np.array([[38.2946, 51.6963], [73.5318, 51.5014], [56.0252, 71.7366],
                      [41.5493, 92.3655], [70.7299, 92.2041]], np.float32)
 
@@ -45,7 +45,7 @@ class Graph:
         graph = helper.make_graph(self.nodes, name, [inp], outs, self.inits)
         model = helper.make_model(graph, opset_imports=[helper.make_opsetid("", 13)], producer_name="make_models.py")
         model.ir_version = 7
-        checker.check_model(model)
+        checker.check_model(model, full_check=True)
         save(model, os.path.join(HERE, name))
 
 
@@ -64,20 +64,20 @@ def detector():
     for s in (8, 16, 32):
         n = DET // s
         pool = lambda x, k: g.op("AveragePool", x, kernel_shape=[k * s, k * s], strides=[s, s],
-                                 pads=[k * s // 2 - s // 2] * 2 + [k * s // 2 + s // 2 - s] * 2, count_include_pad=1)
-        # Windows are centred on the cell centre ((col + 0.5) * s): 2x2 cells and 6x6 cells.
-        centre = pool(mask, 2)
-        window = pool(stack, 6)
-        m6, ax, ay = (g.op("Slice", window, g.const([c]), g.const([c + 1]), g.const([1])) for c in range(3))
-        ring = g.op("Sub", g.op("Mul", m6, g.const(36 / 32)), g.op("Mul", centre, g.const(4 / 32)))
-        cls = g.op("Sigmoid", g.op("Mul", g.op("Sub", centre, g.const(0.7)), g.const(GAIN)))
-        obj = g.op("Sigmoid", g.op("Mul", g.op("Sub", g.const(0.25), ring), g.const(GAIN)))
-        area = g.op("Add", m6, g.const(1e-6))
+                                 pads=[(k - 1) * s // 2] * 4, count_include_pad=1)
+        # Both are centred on the cell centre ((col + 0.5) * s): the cell itself and a 7x7-cell window.
+        centre = pool(mask, 1)
+        window = pool(stack, WIN)
+        lit, ax, ay = (g.op("Slice", window, g.const([c]), g.const([c + 1]), g.const([1])) for c in range(3))
+        ring = g.op("Div", g.op("Sub", g.op("Mul", lit, g.const(WIN * WIN * 1.0)), centre), g.const(WIN * WIN - 1.0))
+        cls = g.op("Sigmoid", g.op("Mul", g.op("Sub", centre, g.const(LIT)), g.const(GAIN)))
+        obj = g.op("Sigmoid", g.op("Mul", g.op("Sub", g.const(DARK), ring), g.const(GAIN)))
+        area = g.op("Add", lit, g.const(1e-6))
         grid = np.arange(n, dtype=np.float32) * s
         dx = g.op("Div", g.op("Sub", g.op("Div", ax, area), g.const(grid.reshape(1, 1, 1, n))), g.const(float(s)))
         dy = g.op("Div", g.op("Sub", g.op("Div", ay, area), g.const(grid.reshape(1, 1, n, 1))), g.const(float(s)))
-        # Radius in cells of a disc with the window's bright area (36 s^2 * mean); box side 2r.
-        r = g.op("Sqrt", g.op("Mul", area, g.const(36 / np.pi)))
+        # Radius in cells of a disc with the window's bright area (WIN^2 s^2 * mean); box side 2r.
+        r = g.op("Sqrt", g.op("Mul", area, g.const(WIN * WIN / np.pi)))
         logw = g.op("Log", g.op("Mul", r, g.const(2.0)))
         kps = g.op("Add", g.op("Concat", *[dx, dy] * 5, axis=1), g.op("Mul", r, g.const(kp)))
         flat = lambda x, c: g.op("Reshape", g.op("Transpose", x, perm=[0, 2, 3, 1]), g.const([1, n * n, c]))
