@@ -10,10 +10,10 @@ public sealed class SortOptions
     public string Source = "";
     public string Destination = "";
 
-    /// <summary>Folder pattern, e.g. <c>yyyy\MM-MMM</c> or <c>yyyy\yyyy-MM-dd</c>.</summary>
-    public string FolderPattern = @"yyyy\MM-MMM";
+    /// <summary>Folder pattern of {tokens}, e.g. <c>{yyyy}\{MM}-{MMM}</c> or <c>{yyyy}\{yyyy-MM-dd}</c>.</summary>
+    public string FolderPattern = @"{yyyy}\{MM}-{MMM}";
 
-    /// <summary>Optional rename pattern, e.g. <c>yyyy-MM-dd_HHmmss</c>. Empty keeps the original name.</summary>
+    /// <summary>Optional rename pattern, e.g. <c>{yyyy-MM-dd_HHmmss}</c>. Empty keeps the original name.</summary>
     public string RenamePattern = "";
 
     public bool IncludeSubfolders = true;
