@@ -327,7 +327,7 @@ public sealed class SortEngine
         if (o.Preview) return ", would be tagged " + string.Join(", ", names);
         try
         {
-            var added = TagIO.AddKeywords(final, names, backup: true);
+            var added = TagIO.AddKeywords(final, names, preserveModified: true);
             return added.Count == 0 ? ", already tagged " + string.Join(", ", names)
                                     : ", tagged " + string.Join(", ", added);
         }
@@ -457,7 +457,7 @@ public sealed class SortEngine
     /// Files are grouped by size. The files waiting in a size bucket are hashed only once another file
     /// of that size is checked; a file that can't be read is left out of the index.
     /// </remarks>
-    private sealed class DuplicateIndex
+    internal sealed class DuplicateIndex
     {
         private sealed class Bucket
         {
