@@ -147,7 +147,12 @@ internal sealed class SortPage : Control
         scroll.Controls.Add(stack);
         // The width is set here rather than by docking: under Mono a docked child of a scrolling
         // panel keeps the scroll width it had, so the cards never narrow with the window.
-        scroll.Resize += (_, _) => stack.MinimumSize = stack.MaximumSize = new Size(scroll.Width - SystemInformation.VerticalScrollBarWidth - 2, 0);
+        scroll.Resize += (_, _) =>
+        {
+            // A page that was never shown has no width yet, and a negative one breaks the scroll range.
+            int w = scroll.Width - SystemInformation.VerticalScrollBarWidth - 2;
+            if (w > 0) stack.MinimumSize = stack.MaximumSize = new Size(w, 0);
+        };
 
         log.ItemHeight = Dpi.S(this, 40);
         log.DrawItem += (_, e) => DrawLine(e);
