@@ -17,14 +17,7 @@ internal sealed class HelpPage : Control
         IntegralHeight = false,
     };
     private readonly Panel scroller = new() { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.Surface, Padding = new Padding(22, 16, 22, 16) };
-    private readonly TableLayoutPanel body = new()
-    {
-        Dock = DockStyle.Top,
-        AutoSize = true,
-        AutoSizeMode = AutoSizeMode.GrowAndShrink,
-        ColumnCount = 1,
-        BackColor = Theme.Surface,
-    };
+    private readonly TopicView view = new() { Dock = DockStyle.Top };
 
     public HelpPage()
     {
@@ -35,8 +28,7 @@ internal sealed class HelpPage : Control
         list.SelectedIndexChanged += (_, _) => ShowTopic(list.SelectedItem as HelpTopic);
         search.Dock = DockStyle.Top;
         search.Box.TextChanged += (_, _) => Filter(search.Text.Trim());
-        body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        scroller.Controls.Add(body);
+        scroller.Controls.Add(view);
 
         var left = new Well { Padding = new Padding(10) };
         left.Controls.Add(list);
@@ -75,74 +67,18 @@ internal sealed class HelpPage : Control
         ShowTopic(list.SelectedItem as HelpTopic);
     }
 
-    private void ShowMessage(string text)
-    {
-        body.SuspendLayout();
-        ClearBody();
-        Add(new WrapLabel(text, Theme.TextMuted, Theme.Body));
-        body.ResumeLayout();
-    }
+    private void ShowMessage(string text) => Show([new HelpBlock(HelpBlockKind.Paragraph, text)]);
 
     private void ShowTopic(HelpTopic? topic)
     {
-        if (topic == null) return;
-        body.SuspendLayout();
-        ClearBody();
-        TableLayoutPanel? table = null;
-        foreach (var b in topic.Blocks)
-        {
-            if (b.Kind != HelpBlockKind.Row) table = null;
-            switch (b.Kind)
-            {
-                case HelpBlockKind.Title:
-                    Add(new Label { Text = b.Text, AutoSize = true, Font = Theme.H1, ForeColor = Theme.Text, Margin = new Padding(0, 0, 0, 8), UseMnemonic = false });
-                    break;
-                case HelpBlockKind.Heading:
-                    Add(new Label { Text = b.Text, AutoSize = true, Font = Theme.H2, ForeColor = Theme.Text, Margin = new Padding(0, 16, 0, 4), UseMnemonic = false });
-                    break;
-                case HelpBlockKind.Bullet:
-                    Add(new WrapLabel("•  " + b.Text, Theme.Text, Theme.Body) { Margin = new Padding(12, 3, 0, 3) });
-                    break;
-                case HelpBlockKind.Tip:
-                case HelpBlockKind.Warning:
-                    bool warn = b.Kind == HelpBlockKind.Warning;
-                    var box = new Card { BackColor = Gfx.Mix(Theme.Surface, warn ? Theme.Warning : Theme.Accent, .14f), Margin = new Padding(0, 10, 0, 6) };
-                    box.Add(new WrapLabel((warn ? "Warning: " : "Note: ") + b.Text, warn ? Theme.Warning : Theme.Text, Theme.Body) { Margin = new Padding(0) });
-                    Add(box);
-                    break;
-                case HelpBlockKind.Row:
-                    if (table == null)
-                    {
-                        table = new TableLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Top, ColumnCount = 2, Margin = new Padding(0, 6, 0, 6), BackColor = Theme.Surface };
-                        table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 32));
-                        table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 68));
-                        Add(table);
-                    }
-                    table.Controls.Add(new WrapLabel(b.Key, Theme.Text, Theme.Semibold) { Margin = new Padding(0, 4, 12, 4) });
-                    table.Controls.Add(new WrapLabel(b.Text, Theme.TextMuted, Theme.Body) { Margin = new Padding(0, 4, 0, 4) });
-                    break;
-                default:
-                    Add(new WrapLabel(b.Text, Theme.Text, Theme.Body));
-                    break;
-            }
-        }
-        body.ResumeLayout();
+        if (topic != null) Show(topic.Blocks);
+    }
+
+    private void Show(IReadOnlyList<HelpBlock> blocks)
+    {
+        view.Blocks = blocks;
         scroller.AutoScrollPosition = Point.Empty;
-    }
-
-    private void ClearBody()
-    {
-        foreach (Control c in body.Controls.Cast<Control>().ToArray()) c.Dispose();
-        body.Controls.Clear();
-        body.RowStyles.Clear();
-        body.RowCount = 0;
-    }
-
-    private void Add(Control c)
-    {
-        body.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        body.Controls.Add(c, 0, body.RowStyles.Count - 1);
-        body.RowCount = body.RowStyles.Count;
+        scroller.PerformLayout();
     }
 
     private void DrawTopic(object? sender, DrawItemEventArgs e)
@@ -160,5 +96,98 @@ internal sealed class HelpPage : Control
         var text = new Rectangle(glyph.Right + Dpi.S(this, 8), e.Bounds.Y, e.Bounds.Right - glyph.Right - Dpi.S(this, 12), e.Bounds.Height);
         TextRenderer.DrawText(g, topic.Title, selected ? Theme.Semibold : Theme.Body, text, Theme.Text,
             TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+    }
+
+    /// <summary>
+    /// Draws a topic's blocks one under another, wrapped to its width, and takes the height they
+    /// need so the scrolling panel around it can scroll.
+    /// </summary>
+    private sealed class TopicView : Control
+    {
+        private const TextFormatFlags Flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
+        private IReadOnlyList<HelpBlock> blocks = [];
+        private readonly List<(HelpBlock Block, Rectangle Box)> laid = new();
+
+        public TopicView()
+        {
+            SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
+            BackColor = Theme.Surface;
+        }
+
+        public IReadOnlyList<HelpBlock> Blocks
+        {
+            set { blocks = value; Arrange(); }
+        }
+
+        protected override void OnSizeChanged(EventArgs e)
+        {
+            base.OnSizeChanged(e);
+            if (laid.Count == 0 || laid[0].Box.Width != Width) Arrange();
+        }
+
+        private static Font FontOf(HelpBlockKind kind) => kind switch
+        {
+            HelpBlockKind.Title => Theme.H1, HelpBlockKind.Heading => Theme.H2, _ => Theme.Body
+        };
+
+        private int Measure(string text, Font font, int width) =>
+            TextRenderer.MeasureText(text, font, new Size(Math.Max(1, width), int.MaxValue), Flags).Height;
+
+        /// <summary>Places every block and sets the height they take together.</summary>
+        private void Arrange()
+        {
+            laid.Clear();
+            int w = Width, y = 0, pad = Dpi.S(this, 14), indent = Dpi.S(this, 22), key = w * 32 / 100;
+            foreach (var b in blocks)
+            {
+                int top = b.Kind switch { HelpBlockKind.Heading => 16, HelpBlockKind.Tip or HelpBlockKind.Warning => 10, _ => 4 };
+                y += Dpi.S(this, top);
+                int h = b.Kind switch
+                {
+                    HelpBlockKind.Bullet => Measure(b.Text, Theme.Body, w - indent),
+                    HelpBlockKind.Tip or HelpBlockKind.Warning => Measure(Prefix(b) + b.Text, Theme.Body, w - 2 * pad) + 2 * pad,
+                    HelpBlockKind.Row => Math.Max(Measure(b.Key, Theme.Semibold, key - pad), Measure(b.Text, Theme.Body, w - key)),
+                    _ => Measure(b.Text, FontOf(b.Kind), w),
+                };
+                laid.Add((b, new Rectangle(0, y, w, h)));
+                y += h + Dpi.S(this, b.Kind == HelpBlockKind.Title ? 8 : 2);
+            }
+            Height = y + Dpi.S(this, 16);
+            Invalidate();
+        }
+
+        private static string Prefix(HelpBlock b) => b.Kind == HelpBlockKind.Warning ? "Warning: " : "Note: ";
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            var g = e.Graphics;
+            g.Clear(BackColor);
+            Gfx.HighQuality(g);
+            int pad = Dpi.S(this, 14), indent = Dpi.S(this, 22), key = Width * 32 / 100;
+            foreach (var (b, r) in laid)
+            {
+                switch (b.Kind)
+                {
+                    case HelpBlockKind.Bullet:
+                        TextRenderer.DrawText(g, "•", Theme.Body, new Point(Dpi.S(this, 8), r.Y), Theme.Text, Flags);
+                        TextRenderer.DrawText(g, b.Text, Theme.Body, new Rectangle(indent, r.Y, r.Width - indent, r.Height), Theme.Text, Flags);
+                        break;
+                    case HelpBlockKind.Tip:
+                    case HelpBlockKind.Warning:
+                        var tone = b.Kind == HelpBlockKind.Warning ? Theme.Warning : Theme.Accent;
+                        Gfx.FillRound(g, Gfx.Mix(Theme.Surface, tone, .14f), new RectangleF(r.X, r.Y, r.Width - 1, r.Height), Dpi.S(this, 10f));
+                        TextRenderer.DrawText(g, Prefix(b) + b.Text, Theme.Body, Rectangle.Inflate(r, -pad, -pad),
+                            b.Kind == HelpBlockKind.Warning ? Theme.Warning : Theme.Text, Flags);
+                        break;
+                    case HelpBlockKind.Row:
+                        TextRenderer.DrawText(g, b.Key, Theme.Semibold, new Rectangle(0, r.Y, key - pad, r.Height), Theme.Text, Flags);
+                        TextRenderer.DrawText(g, b.Text, Theme.Body, new Rectangle(key, r.Y, r.Width - key, r.Height), Theme.TextMuted, Flags);
+                        break;
+                    default:
+                        TextRenderer.DrawText(g, b.Text, FontOf(b.Kind), r, Theme.Text, Flags);
+                        break;
+                }
+            }
+        }
     }
 }
