@@ -13,8 +13,8 @@ public static class ImageLoader
     {
         try
         {
-            using var s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            using var img = Image.FromStream(s, useEmbeddedColorManagement: false, validateImageData: false);
+            // FromFile rather than FromStream: libgdiplus (Mono) gives a stream-read JPEG no EXIF properties.
+            using var img = Image.FromFile(path);
             var flip = img.PropertyIdList.Contains(0x0112) ? BitConverter.ToUInt16(img.GetPropertyItem(0x0112)!.Value, 0) switch
             {
                 2 => RotateFlipType.RotateNoneFlipX, 3 => RotateFlipType.Rotate180FlipNone,
