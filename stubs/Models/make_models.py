@@ -4,12 +4,12 @@ They are NOT face models: they compute their answers from the pixels with a few 
 same input/output names, shapes and layouts as the real ones.
 
 Detector ("input" 1x3x640x640 BGR 0-255): a soft mask of bright pixels (luminance > 0.5). For each
-cell at strides 8/16/32, cls = the mask is bright in a 2x2-cell square at the cell centre,
-obj = it is dark in the 6x6-cell window around that square, so a bright disc on a dark ground
-(diameter ~2-4 cells, i.e. ~15-125 px of the 640 input) scores ~1 and other pictures ~0.
-The box is centred on the bright pixels' centroid in that window with the side of a disc of the
-same area; the five landmarks sit at fixed places in that box (the 112x112 alignment template
-scaled so the crop spans 1.2 disc diameters).
+cell at strides 8/16/32, cls = the cell itself is bright (mask mean > 0.8), obj = the one-cell band
+between the 5x5 and 7x7 cells around it is dark (mean < 0.02), so an isolated bright disc on a dark
+ground (diameter ~2-5 cells, ~29-145 px of the 640 input at the three strides) scores ~0.95 and
+other pictures ~0. The box is centred on the bright pixels' centroid in the 7x7 window with the side
+of a disc of the same area; the five landmarks sit at fixed places in that box (the 112x112
+alignment template scaled so the crop spans 1.2 disc diameters).
 Recogniser ("data" 1x3x112x112 RGB 0-255 -> "fc1" 1x128): the luminance of the aligned crop's
 inner 64x64 (inside the disc), averaged to 8x16 cells, minus its mean. FaceEngine L2-normalises it.
 
@@ -20,7 +20,7 @@ import numpy as np
 from onnx import TensorProto, checker, helper, numpy_helper, save
 
 HERE = os.path.dirname(os.path.abspath(__file__))
-DET, GAIN, CROP, WIN, LIT, DARK = 640, 25.0, 1.2, 7, 0.7, 0.3
+DET, CROP, WIN, LIT, DARK = 640, 1.2, 7, 0.8, 0.02
 TEMPLATE = np.array([[38.2946, 51.6963], [73.5318, 51.5014], [56.0252, 71.7366],
                      [41.5493, 92.3655], [70.7299, 92.2041]], np.float32)
 
@@ -58,25 +58,37 @@ def detector():
     mx = g.op("Mul", mask, g.const(centres.reshape(1, 1, 1, DET)))
     my = g.op("Mul", mask, g.const(centres.reshape(1, 1, DET, 1)))
     stack = g.op("Concat", mask, mx, my, axis=1)
-    # Landmark offsets from the box centre, per unit of disc radius.
-    kp = ((TEMPLATE - 56) / 56 * CROP).reshape(1, 10, 1, 1)
+    kp = ((TEMPLATE - 56) / 56 * CROP).reshape(1, 10, 1, 1)  # landmarks from the box centre, per radius
+    half = WIN // 2
+    # For the band test the mask's edge pixels are repeated outwards, so a disc cut by the picture's
+    # (or a tile's) edge isn't taken for a small blob with dark around it.
+    margin = half * 32
+    edgy = g.op("Pad", mask, g.const([0, 0, margin, margin, 0, 0, margin, margin]), mode="edge")
     outs = []
     for s in (8, 16, 32):
         n = DET // s
-        pool = lambda x, k: g.op("AveragePool", x, kernel_shape=[k * s, k * s], strides=[s, s],
-                                 pads=[(k - 1) * s // 2] * 4, count_include_pad=1)
-        # Both are centred on the cell centre ((col + 0.5) * s): the cell itself and a 7x7-cell window.
-        centre = pool(mask, 1)
-        window = pool(stack, WIN)
+        # Per cell: mean mask (centre), and mask, x*mask, y*mask averaged over the 7x7 cells around it.
+        cells = g.op("AveragePool", stack, kernel_shape=[s, s], strides=[s, s])
+        centre = g.op("Slice", cells, g.const([0]), g.const([1]), g.const([1]))
+        window = g.op("AveragePool", cells, kernel_shape=[WIN, WIN], pads=[half] * 4, count_include_pad=1)
         lit, ax, ay = (g.op("Slice", window, g.const([c]), g.const([c + 1]), g.const([1])) for c in range(3))
-        ring = g.op("Div", g.op("Sub", g.op("Mul", lit, g.const(WIN * WIN * 1.0)), centre), g.const(WIN * WIN - 1.0))
-        cls = g.op("Sigmoid", g.op("Mul", g.op("Sub", centre, g.const(LIT)), g.const(GAIN)))
-        obj = g.op("Sigmoid", g.op("Mul", g.op("Sub", g.const(DARK), ring), g.const(GAIN)))
+        # The band between the 5x5 and 7x7 cells, from the mask with its edges repeated.
+        edged = g.op("AveragePool", g.op("Slice", edgy, g.const([margin - half * s] * 2),
+                                         g.const([margin + DET + half * s] * 2), g.const([2, 3])),
+                     kernel_shape=[s, s], strides=[s, s])
+        outer = g.op("AveragePool", edged, kernel_shape=[WIN, WIN])
+        inner = g.op("AveragePool", g.op("Slice", edged, g.const([1, 1]), g.const([n + 2 * half - 1] * 2), g.const([2, 3])),
+                     kernel_shape=[WIN - 2, WIN - 2])
+        band = g.op("Sub", g.op("Mul", outer, g.const(WIN * WIN / (4 * WIN - 4))),
+                    g.op("Mul", inner, g.const((WIN - 2) ** 2 / (4 * WIN - 4))))
+        cls = g.op("Sigmoid", g.op("Mul", g.op("Sub", centre, g.const(LIT)), g.const(25.0)))
+        obj = g.op("Sigmoid", g.op("Mul", g.op("Sub", g.const(DARK), band), g.const(150.0)))
+        # Box centre = the bright pixels' centroid, in cells from the cell's corner as the decoder reads it.
         area = g.op("Add", lit, g.const(1e-6))
         grid = np.arange(n, dtype=np.float32) * s
         dx = g.op("Div", g.op("Sub", g.op("Div", ax, area), g.const(grid.reshape(1, 1, 1, n))), g.const(float(s)))
         dy = g.op("Div", g.op("Sub", g.op("Div", ay, area), g.const(grid.reshape(1, 1, n, 1))), g.const(float(s)))
-        # Radius in cells of a disc with the window's bright area (WIN^2 s^2 * mean); box side 2r.
+        # Radius in cells of a disc with the window's bright area (WIN^2 cells * mean); box side 2r.
         r = g.op("Sqrt", g.op("Mul", area, g.const(WIN * WIN / np.pi)))
         logw = g.op("Log", g.op("Mul", r, g.const(2.0)))
         kps = g.op("Add", g.op("Concat", *[dx, dy] * 5, axis=1), g.op("Mul", r, g.const(kp)))
