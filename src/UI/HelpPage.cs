@@ -16,7 +16,7 @@ internal sealed class HelpPage : Control
         DrawMode = DrawMode.OwnerDrawFixed,
         IntegralHeight = false,
     };
-    private readonly Panel scroller = new() { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.Surface, Padding = new Padding(22, 16, 22, 16) };
+    private readonly Panel scroller = new() { Dock = DockStyle.Fill, BackColor = Theme.Surface, Padding = new Padding(22, 16, 22, 16) };
     private readonly TopicView view = new() { Dock = DockStyle.Top };
 
     public HelpPage()
@@ -65,6 +65,16 @@ internal sealed class HelpPage : Control
         }
         list.SelectedItem = current != null && found.Contains(current) ? current : found[0];
         ShowTopic(list.SelectedItem as HelpTopic);
+    }
+
+    /// <summary>
+    /// Scrolling is turned on once the page is first shown: Mono's scroll range breaks when a
+    /// scrolling panel that was laid out at no size is resized.
+    /// </summary>
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        base.OnVisibleChanged(e);
+        if (Visible && !scroller.AutoScroll) BeginInvoke(() => scroller.AutoScroll = true);
     }
 
     private void ShowMessage(string text) => Show([new HelpBlock(HelpBlockKind.Paragraph, text)]);
@@ -137,6 +147,8 @@ internal sealed class HelpPage : Control
         private void Arrange()
         {
             laid.Clear();
+            // A page that was never shown has no width yet; it is arranged once it gets one.
+            if (Width <= 0) { Height = 0; return; }
             int w = Width, y = 0, pad = Dpi.S(this, 14), indent = Dpi.S(this, 22), key = w * 32 / 100;
             foreach (var b in blocks)
             {
