@@ -99,4 +99,26 @@ public class SortTests
         var o = new SortOptions { Source = Path.Combine(t.Path, "gone"), Destination = Path.Combine(t.Path, "dest") };
         Assert.Contains("doesn't exist", SortEngine.Validate(o));
     }
+
+    [Fact]
+    public void ExifDateAndCameraFillThePatternsAndFolderNamesBecomeTags()
+    {
+        using var t = new TempDir();
+        var photo = t.Photo(Path.Combine("src", "Travel", "Dubai", "IMG_1234.jpg"), width: 200, height: 150);
+        TagIO.Write(photo, new Dictionary<TagField, object?>
+        {
+            [TagField.DateTaken] = new DateTime(2023, 5, 14, 15, 30, 12), [TagField.Make] = "Canon", [TagField.Model] = "Canon EOS R6",
+        }, false);
+        // The destination inside the source: it is skipped, so a second run sorts nothing again.
+        var o = new SortOptions { Source = Path.Combine(t.Path, "src"), Destination = Path.Combine(t.Path, "src", "Sorted"),
+            FolderPattern = @"{camera}\{yyyy}", RenamePattern = "{yyyy-MM-dd_HH-mm-ss}_{name}", MinSizeBytes = 0, TagWithFolders = true };
+
+        Run(o);
+        var again = Run(o);
+
+        var sorted = Path.Combine(t.Path, "src", "Sorted", "Canon EOS R6", "2023", "2023-05-14_15-30-12_IMG_1234.jpg");
+        Assert.Equal("Travel; Dubai", TagIO.Read(sorted).Keywords);
+        Assert.Equal((0, 0), (again.Counters.Total, again.Journal.Entries.Count));
+        Assert.Single(Directory.GetFiles(Path.Combine(t.Path, "src"), "*.jpg", SearchOption.AllDirectories));
+    }
 }
