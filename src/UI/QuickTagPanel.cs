@@ -177,7 +177,7 @@ internal sealed class QuickTagPanel : Card
         Badge = dirty ? "unsaved changes" : null;
     }
 
-    private static DateTime? ParseDate(string text)
+    internal static DateTime? ParseDate(string text)
         => DateTime.TryParseExact(text.Trim(), DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt) ? dt : null;
 
     private Dictionary<TagField, object?> Changes()
