@@ -72,4 +72,21 @@ public class TagTests
         Assert.Contains("PNG", e.Message);
         Assert.Equal(before, File.ReadAllBytes(png));
     }
+
+    [Fact]
+    public void ABigEndianQuarterTurnedPhotoShowsAndMeasuresUpright()
+    {
+        using var dir = new TempDir();
+        var photo = dir.Photo("d.jpg", width: 64, height: 48);
+        // A big-endian ("MM") EXIF segment holding only orientation 6, put in after the JFIF header.
+        byte[] exif = [0xFF, 0xE1, 0, 34, .. "Exif\0\0"u8, .. "MM\0*"u8, 0, 0, 0, 8, 0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, 6, 0, 0, 0, 0, 0, 0];
+        var b = File.ReadAllBytes(photo);
+        int at = b[3] == 0xE0 ? 4 + (b[4] << 8 | b[5]) : 2;
+        File.WriteAllBytes(photo, [.. b.Take(at), .. exif, .. b.Skip(at)]);
+
+        using var shown = ImageLoader.Decode(photo, 100);
+        Assert.Equal((48, 64), (shown!.Width, shown.Height));
+        var t = TagIO.Read(photo);
+        Assert.Equal((6, 48, 64), (t.Orientation, t.Width, t.Height));
+    }
 }

@@ -14,8 +14,9 @@ public static class ImageLoader
         try
         {
             // FromFile rather than FromStream: libgdiplus (Mono) gives a stream-read JPEG no EXIF properties.
+            // It also keeps the file's byte order, but an orientation of 1 to 8 is the one non-zero byte in either.
             using var img = Image.FromFile(path);
-            var flip = img.PropertyIdList.Contains(0x0112) ? BitConverter.ToUInt16(img.GetPropertyItem(0x0112)!.Value, 0) switch
+            var flip = img.PropertyIdList.Contains(0x0112) ? img.GetPropertyItem(0x0112)!.Value!.Max() switch
             {
                 2 => RotateFlipType.RotateNoneFlipX, 3 => RotateFlipType.Rotate180FlipNone,
                 4 => RotateFlipType.Rotate180FlipX, 5 => RotateFlipType.Rotate90FlipX,

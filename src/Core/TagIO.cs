@@ -79,11 +79,8 @@ public static class TagIO
 
         try
         {
-            // FileShare.ReadWrite lets the size be read while another process has the photo open
-            // for writing.
-            using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            // With validation off, only the header has to be read to get the size and properties.
-            using var img = Image.FromStream(fs, false, false);
+            // FromFile as in ImageLoader: libgdiplus (Mono) gives a stream-read photo no EXIF properties.
+            using var img = Image.FromFile(path);
             t.Width = img.Width;
             t.Height = img.Height;
 
@@ -91,7 +88,8 @@ public static class TagIO
             if (Array.Exists(ids, i => i == 0x0112))
             {
                 var value = img.GetPropertyItem(0x0112).Value;
-                ushort o = BitConverter.ToUInt16(value!, 0);
+                // In the file's byte order under Mono: 1 to 8 is the one non-zero byte in either order.
+                ushort o = value!.Max();
                 // Orientations 5 to 8 turn the image a quarter, so a 4000×3000 photo with
                 // orientation 6 shows as 3000×4000.
                 if (o >= 5) (t.Width, t.Height) = (t.Height, t.Width);

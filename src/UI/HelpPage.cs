@@ -68,13 +68,14 @@ internal sealed class HelpPage : Control
     }
 
     /// <summary>
-    /// Scrolling is turned on once the page is first shown: Mono's scroll range breaks when a
-    /// scrolling panel that was laid out at no size is resized.
+    /// Scrolling is turned on, and the topics listed again, once the page is first shown: under
+    /// Mono a scroll range, the list's first item and the open topic, laid out at no size, break
+    /// when the page is resized.
     /// </summary>
     protected override void OnVisibleChanged(EventArgs e)
     {
         base.OnVisibleChanged(e);
-        if (Visible && !scroller.AutoScroll) BeginInvoke(() => scroller.AutoScroll = true);
+        if (Visible && !scroller.AutoScroll) BeginInvoke(() => { scroller.AutoScroll = true; Filter(search.Text.Trim()); });
     }
 
     private void ShowMessage(string text) => Show([new HelpBlock(HelpBlockKind.Paragraph, text)]);
@@ -132,7 +133,8 @@ internal sealed class HelpPage : Control
         protected override void OnSizeChanged(EventArgs e)
         {
             base.OnSizeChanged(e);
-            if (laid.Count == 0 || laid[0].Box.Width != Width) Arrange();
+            // Also when cut shorter than its blocks: Mono can hand back a stale height after the first show.
+            if (laid.Count == 0 || laid[0].Box.Width != Width || Height < laid[^1].Box.Bottom) Arrange();
         }
 
         private static Font FontOf(HelpBlockKind kind) => kind switch
