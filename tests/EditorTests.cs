@@ -47,4 +47,22 @@ public class EditorTests
         Assert.True(File.Exists(left));
         Assert.False(Directory.Exists(Path.Combine(dest, "Duplicates")));
     }
+
+    [Fact]
+    public void SortingFilesOfTheDestinationItselfChecksEarlierSortsAndNeverMatchesAFileWithItself()
+    {
+        using var dir = new TempDir();
+        string dest = dir.Sub("Sorted");
+        string earlier = dir.Photo(@"Sorted/2021/IMG_20210102_080000.jpg", 2);
+        string fresh = dir.Photo(@"Sorted/IMG_20230514_153012.jpg", 1), copy = Path.Combine(dest, "IMG_20210102_080000 (2).jpg");
+        File.Copy(earlier, copy);
+        var o = new SortOptions { Destination = dest, FolderPattern = "{yyyy}", MinSizeBytes = 0, UseFileNameDate = true };
+
+        Assert.Null(EditorPage.PrepareSort(o, dest));
+        Assert.True(new SortEngine(o, null, _ => { }).Run(CancellationToken.None, [fresh, copy]));
+
+        Assert.True(File.Exists(Path.Combine(dest, "2023", Path.GetFileName(fresh))));
+        Assert.True(File.Exists(Path.Combine(dest, "Duplicates", Path.GetFileName(copy))));
+        Assert.Single(Directory.GetFiles(Path.Combine(dest, "2021")));
+    }
 }

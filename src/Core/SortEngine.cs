@@ -99,7 +99,7 @@ public sealed class SortEngine
             Prepare(explicitFiles != null);
             // The destination is indexed before any file is processed, so files sorted by earlier
             // runs count as originals rather than as new duplicates.
-            IndexDestination(ct);
+            IndexDestination(ct, explicitFiles);
             var files = explicitFiles != null
                 ? explicitFiles.Select(p => new FileInfo(p))
                                .Where(f => f.Exists && !CloudFiles.Skips(f.Attributes)).ToList()
@@ -188,16 +188,19 @@ public sealed class SortEngine
     /// Indexes what is already in the destination so a rerun recognises it
     /// and so a new copy is checked against the copies made earlier in the same run.
     /// </summary>
-    private void IndexDestination(CancellationToken ct)
+    private void IndexDestination(CancellationToken ct, IReadOnlyList<string>? listed = null)
     {
         if (!Directory.Exists(dest)) return;
         Counters.Phase = "Indexing destination";
-        var srcInsideDest = PathUtil.IsSameOrUnder(src, dest);
+        // A source that is the destination itself skips nothing; the files this run sorts are left
+        // out instead, so none of them can match itself.
+        var srcInsideDest = !PathUtil.Same(src, dest) && PathUtil.IsSameOrUnder(src, dest);
+        var own = new HashSet<string>((listed ?? Array.Empty<string>()).Select(PathUtil.Normalize), StringComparer.OrdinalIgnoreCase);
         int n = 0, skippedCloud = 0;
         foreach (var f in Walk(dest, true,
             dir => PathUtil.IsSameOrUnder(dir, dupDir) || (srcInsideDest && PathUtil.IsSameOrUnder(dir, src)), ct))
         {
-            if (MediaTypes.Classify(f.Name) == null) continue;
+            if (MediaTypes.Classify(f.Name) == null || own.Contains(f.FullName)) continue;
             // Reading a never-downloaded destination would pull everything back down.
             if (CloudFiles.Skips(f.Attributes)) { skippedCloud++; continue; }
             index.Add(f.FullName, f.Length);
