@@ -275,13 +275,17 @@ internal sealed class WrapLabel:Label
         Font=font??Theme.Small; Margin=new Padding(0,6,0,4);
         UseMnemonic=false; // user-visible names can contain an ampersand
     }
+    Control? host; // the parent whose Resize is handled, so a new parent takes the handler over
     protected override void OnParentChanged(EventArgs e)
     {
         base.OnParentChanged(e);
+        if (host!=null) host.Resize-=HostResized;
+        host=Parent;
         if (Parent==null) return;
-        Parent.Resize+=(_,_)=>Fit();
+        Parent.Resize+=HostResized;
         Fit();
     }
+    void HostResized(object? sender,EventArgs e)=>Fit();
     /// <summary>
     /// MaximumSize caps the width of the AutoSize label so it wraps; a height of 0 leaves its
     /// height unlimited.

@@ -19,7 +19,7 @@ internal static class Glyph
     public const string Copy = "\uE8C8";        // Copy
     public const string Undo = "\uE7A7";        // Undo
     public const string RotateRight = "\uE7AD";
-    public const string RotateLeft = "\uE7AD";
+    public const string RotateLeft = "\uE80D";  // RotateMapLeft
     public const string Calendar = "\uE787";
     public const string Refresh = "\uE72C";
     public const string Search = "\uE721";

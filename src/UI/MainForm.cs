@@ -184,14 +184,16 @@ internal sealed class MainForm : Form
 
     /// <summary>
     /// Async void: the first pass always cancels the close and returns at the await, so the form
-    /// stays open until the sort has stopped. Close() then re-enters, and closingAfterCancel lets
-    /// that second pass fall through to the save path.
+    /// stays open until the sort has stopped. Close() then re-enters and, with the sort stopped,
+    /// falls through to the save path.
     /// </summary>
     protected override async void OnFormClosing(FormClosingEventArgs e)
     {
-        if (sortPage.IsRunning && !closingAfterCancel)
+        if (sortPage.IsRunning)
         {
             e.Cancel = true;
+            // A second close request during the wait is turned away without asking again.
+            if (closingAfterCancel) return;
             bool stop = MessageDialog.Confirm(this, "A sort is running",
                 "Stop it and close SortMyPics? The file being processed right now is finished first; nothing is left half-moved.",
                 "Stop and close", danger: false);
@@ -199,7 +201,7 @@ internal sealed class MainForm : Form
             {
                 return;
             }
-            // Set before awaiting so a second close request during the wait skips the prompt
+            // Set before awaiting so a second close request during the wait is cancelled
             // instead of asking again.
             closingAfterCancel = true;
             await sortPage.CancelAndWaitAsync();

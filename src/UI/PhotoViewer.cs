@@ -178,15 +178,20 @@ internal sealed class PhotoViewer : Form
             // newer load or a close has bumped loadToken, is disposed here so it is never shown or
             // leaked.
             if (IsDisposed || token != loadToken) { bmp?.Dispose(); return; }
-            BeginInvoke(() =>
+            // A close just after that check makes BeginInvoke throw; the bitmap is disposed then too.
+            try
             {
-                // Checked again on the UI thread, because another Step or a close can bump
-                // loadToken between BeginInvoke and this callback running.
-                if (token != loadToken) { bmp?.Dispose(); return; }
-                view.Message = bmp == null ? "This photo couldn't be opened." : null;
-                view.SetImage(bmp);
-                UpdateInfo();
-            });
+                BeginInvoke(() =>
+                {
+                    // Checked again on the UI thread, because another Step or a close can bump
+                    // loadToken between BeginInvoke and this callback running.
+                    if (token != loadToken) { bmp?.Dispose(); return; }
+                    view.Message = bmp == null ? "This photo couldn't be opened." : null;
+                    view.SetImage(bmp);
+                    UpdateInfo();
+                });
+            }
+            catch (InvalidOperationException) { bmp?.Dispose(); }
         });
     }
 

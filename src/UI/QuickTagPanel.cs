@@ -226,10 +226,13 @@ internal sealed class QuickTagPanel : Card
         string file = path;
 
         // Blocked during the write so a second click cannot start an overlapping save; Changed
-        // re-enables it on failure.
+        // re-enables it on failure. The panel isn't dirty while the write runs, so moving to another
+        // photo can't write the same file again from Show.
         saveButton.Enabled = false;
+        var before = loaded;
+        loaded = null;
         try { await Task.Run(() => Write(file, changes)); }
-        catch (Exception ex) { MessageDialog.Error(FindForm(), "Couldn't save the tags", ex.Message); Changed(); return; }
+        catch (Exception ex) { if (file == path) loaded = before; MessageDialog.Error(FindForm(), "Couldn't save the tags", ex.Message); Changed(); return; }
 
         // Once path has changed, loadToken already belongs to the new file, so reloading here
         // would replace its fields.
@@ -237,7 +240,10 @@ internal sealed class QuickTagPanel : Card
         loaded = null;
         // Reloading from disk makes the boxes match what was written, so Dirty turns false and the
         // badge clears.
-        await LoadAsync(file, ++loadToken);
+        int token = ++loadToken;
+        await LoadAsync(file, token);
+        // Another photo is shown now, or the reload failed and says so.
+        if (token != loadToken || loaded?.Error is not null) return;
         noteLabel.Text = "Saved.";
         noteLabel.ForeColor = Theme.Success;
     }
