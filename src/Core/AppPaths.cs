@@ -40,14 +40,14 @@ public static class AppPaths
     /// </summary>
     private static string ResolveLogFolder()
     {
-        string next = Path.Combine(AppContext.BaseDirectory, "Logs");
+        string besideExe = Path.Combine(AppContext.BaseDirectory, "Logs");
         try
         {
-            Directory.CreateDirectory(next);
-            string probe = Path.Combine(next, $".probe_{Guid.NewGuid():N}");
+            Directory.CreateDirectory(besideExe);
+            string probe = Path.Combine(besideExe, $".probe_{Guid.NewGuid():N}");
             File.WriteAllText(probe, "");
             File.Delete(probe);
-            return next;
+            return besideExe;
         }
         catch
         {

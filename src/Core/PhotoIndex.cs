@@ -158,12 +158,12 @@ public sealed class PhotoIndex : IDisposable
     {
         try
         {
-            var i = new FileInfo(path);
+            var info = new FileInfo(path);
             // mtime is stored as UTC ticks. Track and Accept compare against it, so their callers
             // must pass the same unit or every photo looks changed. If no row has this path,
             // nothing changes.
             lock (gate) Exec("UPDATE photos SET size=$s, mtime=$m WHERE path=$p",
-                ("$s", i.Length), ("$m", i.LastWriteTimeUtc.Ticks), ("$p", path));
+                ("$s", info.Length), ("$m", info.LastWriteTimeUtc.Ticks), ("$p", path));
         }
         catch { }
     }
@@ -390,7 +390,7 @@ public sealed class PhotoIndex : IDisposable
             SELECT p.path, pe.name FROM faces f
             JOIN photos p ON p.id = f.photo_id JOIN people pe ON pe.id = f.person_id
             WHERE f.state = 1 AND ($only IS NULL OR f.person_id = $only)
-            """, ("$only", (object?)onlyPerson ?? DBNull.Value)))
+            """, ("$only", onlyPerson)))
         using (var r = q.ExecuteReader())
         {
             // Case-insensitive keys match the NOCASE path column.

@@ -224,8 +224,7 @@ public sealed class SortEngine
         var found = new List<FileInfo>();
         foreach (var f in Walk(src, o.IncludeSubfolders, IsExcluded, ct))
         {
-            var kind = MediaTypes.Classify(f.Name);
-            if (kind is not { } k || !o.Includes(k)) continue;
+            if (MediaTypes.Classify(f.Name) is not { } kind || !o.Includes(kind)) continue;
             if (CloudFiles.Skips(f.Attributes)) { cloud++; continue; }
             if (f.Length < o.MinSizeBytes) { tooSmall++; continue; }
             found.Add(f);
@@ -269,20 +268,20 @@ public sealed class SortEngine
 
             if (o.ScreenshotsToFolder && MediaTypes.IsWindowsScreenshot(f.Name))
             {
-                var dest2 = Transfer(path, shotsDir, f.Name, out var inPlace, cloud);
+                var shotPath = Transfer(path, shotsDir, f.Name, out var inPlace, cloud);
                 // In a preview nothing moves, so the source path is registered; that way later
                 // identical files in the same preview are still reported as duplicates.
-                index.Register(o.Preview || inPlace ? path : dest2, length, hash);
-                if (inPlace) { Counters.InPlace++; Emit(SortStatus.InPlace, path, dest2, "already in Screenshots"); return; }
+                index.Register(o.Preview || inPlace ? path : shotPath, length, hash);
+                if (inPlace) { Counters.InPlace++; Emit(SortStatus.InPlace, path, shotPath, "already in Screenshots"); return; }
                 Counters.Sorted++;
-                Emit(SortStatus.Sorted, path, dest2, "Windows screenshot" + TagFolders(path, dest2, folderTags));
-                if (o.MoveSidecars) MoveSidecars(path, dest2);
+                Emit(SortStatus.Sorted, path, shotPath, "Windows screenshot" + TagFolders(path, shotPath, folderTags));
+                if (o.MoveSidecars) MoveSidecars(path, shotPath);
                 return;
             }
 
-            var tags = DateExtractor.Read(path, o.MinYear);
-            DateTime? date = tags.Date;
-            var source = tags.Source;
+            var info = DateExtractor.Read(path, o.MinYear);
+            DateTime? date = info.Date;
+            var source = info.Source;
             // Fallback order: metadata date first, then a date in the file name, then the modified
             // time; each step runs only if the earlier ones found nothing.
             if (date == null && o.UseFileNameDate && DateExtractor.FromFileName(f.Name, o.MinYear) is { } named)
@@ -292,10 +291,10 @@ public sealed class SortEngine
             string target, name;
             if (date is { } d)
             {
-                target = Path.Combine(dest, PathPattern.ExpandFolder(o.FolderPattern, d, path, tags));
+                target = Path.Combine(dest, PathPattern.ExpandFolder(o.FolderPattern, d, path, info));
                 // The original extension is always kept, so a rename pattern only sets the base
                 // name.
-                name = string.IsNullOrWhiteSpace(o.RenamePattern) ? f.Name : PathPattern.ExpandFileName(o.RenamePattern, d, path, tags) + f.Extension;
+                name = string.IsNullOrWhiteSpace(o.RenamePattern) ? f.Name : PathPattern.ExpandFileName(o.RenamePattern, d, path, info) + f.Extension;
             }
             else
             {
@@ -357,8 +356,8 @@ public sealed class SortEngine
                 RecycleDuplicate(f.FullName, dupOf, original, cloud);
                 return;
             default:
-                var dest2 = Transfer(f.FullName, dupDir, f.Name, out _, cloud);
-                Emit(SortStatus.Duplicate, f.FullName, dest2, "same as " + original);
+                var dupPath = Transfer(f.FullName, dupDir, f.Name, out _, cloud);
+                Emit(SortStatus.Duplicate, f.FullName, dupPath, "same as " + original);
                 return;
         }
     }
@@ -415,15 +414,14 @@ public sealed class SortEngine
         var destDir = Path.GetDirectoryName(finalPath)!;
         foreach (var ext in MediaTypes.Sidecar)
         {
-            // Both sidecar styles are tried: name.xmp for photo.jpg as photo.xmp, and
-            // photo.jpg.xmp.
+            // Both sidecar styles are tried: photo.xmp and photo.jpg.xmp for photo.jpg.
             foreach (var (side, ideal) in new[] { (bare + ext, bareNew + ext), (full + ext, fullNew + ext) })
             {
                 var path = Path.Combine(srcDir, side);
                 // In a preview the source file never moves, so a sidecar already reserved as a
                 // target is skipped to avoid reporting it twice.
                 if (!File.Exists(path) || (o.Preview && reserved.Contains(path))) continue;
-                try { var moved = Transfer(path, destDir, ideal, out var inPlace2); if (!inPlace2) Emit(SortStatus.Sidecar, path, moved, "kept with its photo"); }
+                try { var moved = Transfer(path, destDir, ideal, out var inPlace); if (!inPlace) Emit(SortStatus.Sidecar, path, moved, "kept with its photo"); }
                 catch (Exception e) { Emit(SortStatus.Warning, path, null, "sidecar not moved: " + e.Message); }
             }
         }
