@@ -41,7 +41,7 @@ public static class FaceGrouping
         {
             // These (photo, person) pairs already hold that person, so no second face in the same
             // photo may be suggested as them.
-            var failed = all.Where(f => f.PersonId != null && f.State != FaceState.Rejected)
+            var taken = all.Where(f => f.PersonId != null && f.State != FaceState.Rejected)
                             .Select(f => (f.PhotoId, f.PersonId!.Value)).ToHashSet();
             var best = new Dictionary<(long, long), (long Id, float Sim)>(); // (photo, person) → closest crop there
             foreach (var f in unnamed)
@@ -53,7 +53,7 @@ public static class FaceGrouping
                 foreach (var (pid, c) in centroids)
                 {
                     // NotPerson excludes a person this face was marked as not being.
-                    if (pid == f.NotPerson || failed.Contains((f.PhotoId, pid))) continue;
+                    if (pid == f.NotPerson || taken.Contains((f.PhotoId, pid))) continue;
                     float s = SimilarFinder.Dot(f.Embedding, c);
                     if (s >= bestSim) { bestSim = s; who = pid; }
                 }
@@ -73,25 +73,25 @@ public static class FaceGrouping
         }
 
         // Stage 2: cluster what's left; each run keeps the sum of its embeddings.
-        var runs = new List<(float[] Mean, List<FaceRow> Faces, HashSet<long> Photos)>();
+        var runs = new List<(float[] Sum, List<FaceRow> Faces, HashSet<long> Photos)>();
         // The highest scores seed runs first, so clearer faces set each run's direction.
         foreach (var f in unnamed.OrderByDescending(f => f.Score))
         {
             ct.ThrowIfCancellationRequested();
-            // The clustering limit of 0.42 is lower than SuggestLimit.
-            int into = -1; float bestSim = 0.42f;
+            // The clustering limit, SamePerson, is lower than SuggestLimit.
+            int into = -1; float bestSim = FaceEngine.SamePerson;
             for (int i = 0; i < runs.Count; i++)
             {
                 if (runs[i].Photos.Contains(f.PhotoId)) continue;
                 // A run stores the sum of its embeddings; dividing by the sum's norm gives cosine
                 // against the run's mean direction without renormalising after every add.
-                float s = SimilarFinder.Dot(f.Embedding, runs[i].Mean) / Norm(runs[i].Mean);
+                float s = SimilarFinder.Dot(f.Embedding, runs[i].Sum) / Norm(runs[i].Sum);
                 if (s >= bestSim) { bestSim = s; into = i; }
             }
             // The embedding is copied so that the summing below does not change the face's own
             // vector.
             if (into < 0) { runs.Add((f.Embedding.ToArray(), new() { f }, new() { f.PhotoId })); continue; }
-            var acc = runs[into].Mean;
+            var acc = runs[into].Sum;
             for (int i = 0; i < acc.Length; i++) acc[i] += f.Embedding[i];
             runs[into].Faces.Add(f); runs[into].Photos.Add(f.PhotoId);
         }
