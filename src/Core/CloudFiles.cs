@@ -53,7 +53,7 @@ public static class CloudFiles
     /// <summary>
     /// A placeholder counts as online-only when either recall attribute is set.
     /// </summary>
-    public static bool IsOnlineOnly(FileAttributes a) => (a & RecalledMask) != 0;
+    public static bool IsOnlineOnly(FileAttributes a) => (a & RecallMask) != 0;
 
     public static bool IsOnlineOnly(string path)
     {
@@ -61,7 +61,7 @@ public static class CloudFiles
         catch { return false; }
     }
 
-    private const FileAttributes RecalledMask = RecallOnOpen | RecallOnDataAccess;
+    private const FileAttributes RecallMask = RecallOnOpen | RecallOnDataAccess;
 
     public static int PendingCount
     {

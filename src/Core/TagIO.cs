@@ -84,8 +84,7 @@ public static class TagIO
             t.Width = img.Width;
             t.Height = img.Height;
 
-            var ids = img.PropertyIdList;
-            if (Array.Exists(ids, i => i == 0x0112))
+            if (Array.Exists(img.PropertyIdList, i => i == 0x0112))
             {
                 var value = img.GetPropertyItem(0x0112).Value;
                 // In the file's byte order under Mono: 1 to 8 is the one non-zero byte in either order.
@@ -135,8 +134,7 @@ public static class TagIO
 
         Rewrite(path, preserveModified, p =>
         {
-            var all = existing.Concat(added);
-            SetXp(p, ExifTag.XPKeywords, string.Join("; ", all));
+            SetXp(p, ExifTag.XPKeywords, string.Join("; ", existing.Concat(added)));
         });
         return added;
     }
@@ -147,10 +145,10 @@ public static class TagIO
         using var lease = CloudFiles.Fetch(path);
         // Read falls back to the date Sort uses, so a format that cannot be written still gets
         // this far and then fails in Rewrite.
-        var read = Read(path).DateTaken ?? throw new InvalidOperationException("it has no date taken to shift");
+        var taken = Read(path).DateTaken ?? throw new InvalidOperationException("it has no date taken to shift");
         // For example, 2021-05-01 10:00 plus 2 hours becomes 2021-05-01 12:00; the result is
         // written to all three date tags.
-        var next = read + delta;
+        var next = taken + delta;
         Write(path, new Dictionary<TagField, object?> { [TagField.DateTaken] = next }, preserveModified);
         return next;
     }
@@ -161,17 +159,17 @@ public static class TagIO
     {
         using var lease = CloudFiles.Fetch(path);
         var now = Read(path).Orientation;
-        int[] square = { 1, 6, 3, 8 };
+        int[] plain = { 1, 6, 3, 8 };
         int[] mirrored = { 2, 7, 4, 5 };
-        var ring = Array.IndexOf(square, now) >= 0 ? square
+        var ring = Array.IndexOf(plain, now) >= 0 ? plain
             : Array.IndexOf(mirrored, now) >= 0 ? mirrored
-            : square;
+            : plain;
         // An unknown value falls on index 0 of the plain ring, so it is treated as 1.
         int at = Math.Max(0, Array.IndexOf(ring, now));
         // Adding Length - 1 steps back one place without a negative modulus: counter-clockwise
         // from 1 (index 0) gives index 3, which is 8.
         int next = ring[(at + (clockwise ? 1 : ring.Length - 1)) % ring.Length];
-        Rewrite(path, preserveModified, p => p.Set(ExifTag.Orientation, (ExifLibrary.Orientation)(ushort)next));
+        Rewrite(path, preserveModified, p => p.Set(ExifTag.Orientation, (ExifLibrary.Orientation)next));
     }
 
     private static void Rewrite(string path, bool preserveModified, Action<ExifPropertyCollection<ExifProperty>> edit)
@@ -273,9 +271,9 @@ public static class TagIO
             case TagField.Subject: SetXp(p, ExifTag.XPSubject, s!); break;
             case TagField.Keywords:
                 // Either ';' or ',' separates keywords; repeats are dropped regardless of case.
-                var seen = (s ?? "").Split(';', ',').Select(k => k.Trim()).Where(k => k.Length > 0)
+                var unique = (s ?? "").Split(';', ',').Select(k => k.Trim()).Where(k => k.Length > 0)
                     .Distinct(StringComparer.OrdinalIgnoreCase);
-                SetXp(p, ExifTag.XPKeywords, string.Join("; ", seen));
+                SetXp(p, ExifTag.XPKeywords, string.Join("; ", unique));
                 break;
             case TagField.Comment: SetXp(p, ExifTag.XPComment, s!); break;
             case TagField.Author: SetXp(p, ExifTag.XPAuthor, s!); SetAscii(p, ExifTag.Artist, s!); break;
@@ -354,7 +352,7 @@ public static class TagIO
     /// <summary>The edit box's own text for a fix, in decimal degrees to six places, or "" if there is no fix.</summary>
     public static string FormatGps(double? lat, double? lon) =>
         lat is { } la && lon is { } lo
-            ? FormattableString.Invariant($"{la:0.######}, {lon:0.######}")
+            ? FormattableString.Invariant($"{la:0.######}, {lo:0.######}")
             : "";
 
     /// <summary>Parses "lat, lon" in decimal degrees as <see cref="FormatGps"/> writes it; commas,
