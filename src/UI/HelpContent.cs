@@ -109,7 +109,7 @@ internal static class HelpContent
     /// </summary>
     public static readonly IReadOnlyList<HelpTopic> Topics =
     [
-        new HelpTopic("\uE945", """
+        new HelpTopic(Glyph.Sparkle, """
 # Getting started
 
 SortMyPics sorts photos and videos into dated folders using the date the picture was taken, lets you fix tags and dates, and cleans up duplicates.
@@ -133,7 +133,7 @@ SortMyPics sorts photos and videos into dated folders using the date the picture
 | Help | This page. Use the search box to find any option by name.
 """),
 
-        new HelpTopic("\uE8CB", """
+        new HelpTopic(Glyph.Sort, """
 # Sorting photos
 
 The Sort photos page moves (or copies) every photo and video in the source into Destination\folder pattern, using the capture date.
@@ -165,7 +165,7 @@ The Sort photos page moves (or copies) every photo and video in the source into 
 > Files already in the destination are checked for duplicates too, so running the same sort again is safe.
 """),
 
-        new HelpTopic("\uE8AC", """
+        new HelpTopic(Glyph.Rename, """
 # Folder and file name patterns
 
 Custom folder structures and file names are built from tokens in braces. Use \ between folder levels.
@@ -194,7 +194,7 @@ Custom folder structures and file names are built from tokens in braces. Use \ b
 Characters Windows doesn't allow in names are replaced with _.
 """),
 
-        new HelpTopic("\uE787", """
+        new HelpTopic(Glyph.Calendar, """
 # Where dates come from
 
 Each file's date is looked up in this order. The first one found is used.
@@ -209,7 +209,7 @@ Dates before the year set in Ignore EXIF dates before, or in the future, don't c
 > Untagged is where to start in the Tag editor: set the dates there, then use Sort into destination.
 """),
 
-        new HelpTopic("\uE8C8", """
+        new HelpTopic(Glyph.Duplicate, """
 # Duplicates
 
 Two files are duplicates when their content is identical, byte for byte, whatever their names. Only files of exactly the same size are compared, so checking is fast.
@@ -227,7 +227,7 @@ Tools → Find duplicate photos searches any folder (for example two old backups
 ! Editing a photo's tags changes its bytes, so a tagged copy no longer matches an untagged copy of the same picture.
 """),
 
-        new HelpTopic("\uE8EC", """
+        new HelpTopic(Glyph.Tag, """
 # Folder names as tags
 
 Options → Folder names → Add the original folder names as tags keeps a record of where a photo came from. A photo in Source\Travel\Dubai gets two tags: Travel and Dubai.
@@ -246,7 +246,7 @@ Options → Folder names → Add the original folder names as tags keeps a recor
 > To find every photo that came from Dubai later, wherever it is now, search for tags:Dubai in File Explorer.
 """),
 
-        new HelpTopic("\uE91B", """
+        new HelpTopic(Glyph.Photo, """
 # Tag editor
 
 Browse a folder of photos, edit their tags and fix their dates. It opens Destination\Untagged when there's one.
@@ -272,7 +272,7 @@ Browse a folder of photos, edit their tags and fix their dates. It opens Destina
 ! Only JPEG and TIFF files can be edited. HEIC, PNG, RAW and video tags are shown but read-only.
 """),
 
-        new HelpTopic("\uE823", """
+        new HelpTopic(Glyph.Clock, """
 # Fixing dates, rotating and moving
 
 The Actions card works on every selected photo.
@@ -291,7 +291,7 @@ Left and Right change the orientation flag that viewers honour, so the picture i
 - Open, Show in folder, and Delete (to the Recycle Bin, or Del).
 """),
 
-        new HelpTopic("\uE8B9", """
+        new HelpTopic(Glyph.Similar, """
 # Similar photos
 
 Finds photos that aren't byte-for-byte copies but are the same picture or the same moment. Everything is worked out on this PC; no photo is uploaded.
@@ -325,7 +325,7 @@ The Tags panel on the right shows the selected photo (the KEEP photo when a grou
 ! Exact copies are faster to find with Find duplicate photos on the Tools page; it compares file contents and never makes a mistake.
 """),
 
-        new HelpTopic("\uE716", """
+        new HelpTopic(Glyph.People, """
 # People and faces
 
 Finds the faces in your photos, groups the ones that look like the same person, and lets you name them. The face models are built into SortMyPics and run on this PC: no internet, no account, nothing uploaded.
@@ -360,7 +360,7 @@ Add names to photo tags writes the confirmed names into each photo's Tags (Windo
 - Faces smaller than about 30 pixels across are skipped; they're too small to tell people apart.
 """),
 
-        new HelpTopic("\uE90F", """
+        new HelpTopic(Glyph.Tools, """
 # Tools
 
 ## Undo a sort
@@ -376,7 +376,7 @@ Deletes folders under the one you pick that contain nothing, or only Thumbs.db /
 Every sort and edit is written to a log file. Open the logs folder from Tools or from the Logs folder button in the sidebar.
 """),
 
-        new HelpTopic("\uEC50", """
+        new HelpTopic(Glyph.Explorer, """
 # OneDrive and saving bandwidth
 
 OneDrive can keep files online-only: they show in File Explorer, but the content stays in the cloud until something opens them. Reading any part of an online-only file downloads all of it, so reading a date, checking for duplicates or showing a preview means a download.
@@ -404,7 +404,7 @@ Online-only files are left out completely: they aren't sorted, read, tagged, sho
 - Pause OneDrive sync, or use a metered-connection setting, if you're on a limited connection.
 """),
 
-        new HelpTopic("\uE946", """
+        new HelpTopic(Glyph.Info, """
 # Safety, logs and settings
 
 - Nothing is ever overwritten: name clashes get _1, _2...
@@ -420,7 +420,7 @@ Online-only files are left out completely: they aren't sorted, read, tagged, sho
 | Logs | The Logs folder next to SortMyPics.exe (or %APPDATA%\SortMyPics\Logs if that isn't writable)
 """),
 
-        new HelpTopic("\uE7BA", """
+        new HelpTopic(Glyph.Warning, """
 # Troubleshooting
 
 ## A photo went to Untagged

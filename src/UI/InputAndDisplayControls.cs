@@ -216,8 +216,8 @@ internal sealed class DarkCombo : ComboBox
         if (e.Index < 0) return;
         // ComboBoxEdit marks the closed box itself, which never gets the highlight or the accent
         // bar.
-        var selected = e.State.HasFlag(DrawItemState.ComboBoxEdit);
-        var highlighted = e.State.HasFlag(DrawItemState.Selected) && !selected;
+        var closedBox = e.State.HasFlag(DrawItemState.ComboBoxEdit);
+        var highlighted = e.State.HasFlag(DrawItemState.Selected) && !closedBox;
 
         using (var back = new SolidBrush(highlighted ? Theme.Surface3 : Theme.Surface2))
             e.Graphics.FillRectangle(back, e.Bounds);

@@ -68,14 +68,14 @@ internal sealed class MainForm : Form
         SidebarPanel side = new() { Dock = DockStyle.Left, Width = 224 };
         nav =
         [
-            new NavButton("Sort photos", "\uE8CB"),
-            new NavButton("Tag editor", "\uE8EC"),
-            new NavButton("Similar photos", "\uE8B9"),
-            new NavButton("People", "\uE716"),
-            new NavButton("Tools", "\uE90F"),
-            new NavButton("Help", "\uE897"),
+            new NavButton("Sort photos", Glyph.Sort),
+            new NavButton("Tag editor", Glyph.Tag),
+            new NavButton("Similar photos", Glyph.Similar),
+            new NavButton("People", Glyph.People),
+            new NavButton("Tools", Glyph.Tools),
+            new NavButton("Help", Glyph.Help),
         ];
-        Panel navFlow = new() { Dock = DockStyle.Top, Height = 276, BackColor = Theme.Sidebar };
+        Panel navPanel = new() { Dock = DockStyle.Top, Height = 276, BackColor = Theme.Sidebar };
         // Top-docked children stack in reverse order of adding, so adding from last to first puts
         // nav[0] at the top.
         for (int i = nav.Length - 1; i >= 0; i--)   // Bottom-up stacking keeps the listed order
@@ -85,12 +85,12 @@ internal sealed class MainForm : Form
             int index = i;
             nav[i].Height = 46;
             nav[i].Click += (_, _) => ShowPage(index);
-            navFlow.Controls.Add(nav[i]);
+            navPanel.Controls.Add(nav[i]);
         }
-        NavButton logs = new("Logs folder", "\uE8A5") { Dock = DockStyle.Bottom };
+        NavButton logs = new("Logs folder", Glyph.Document) { Dock = DockStyle.Bottom };
         logs.Click += (_, _) => Process.Start(new ProcessStartInfo("explorer.exe", $"\"{AppPaths.LogFolder}\"") { UseShellExecute = true });
         side.Controls.Add(logs);
-        side.Controls.Add(navFlow);
+        side.Controls.Add(navPanel);
 
         // Fill is added before the Left sidebar; docking gives the sidebar its strip first and the
         // content panel takes the rest.

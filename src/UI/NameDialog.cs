@@ -53,7 +53,7 @@ internal sealed class NameDialog : Form
 
         // Right-to-left flow puts the first added button, OK, at the far right.
         var buttons = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill, Margin = new Padding(0) };
-        var ok = new ModernButton(okText, ButtonKind.Primary, "\uE73E") { DialogResult = DialogResult.OK, Margin = new Padding(8, 0, 0, 0) };
+        var ok = new ModernButton(okText, ButtonKind.Primary, Glyph.Check) { DialogResult = DialogResult.OK, Margin = new Padding(8, 0, 0, 0) };
         var cancel = new ModernButton("Cancel", ButtonKind.Secondary, null) { DialogResult = DialogResult.Cancel, Margin = new Padding(0) };
         buttons.Controls.Add(ok);
         buttons.Controls.Add(cancel);

@@ -33,20 +33,20 @@ internal sealed class PhotoViewer : Form
         try { Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? Application.ExecutablePath); } catch { }
 
         bar = new Panel { Dock = DockStyle.Top, BackColor = Theme.Surface, Padding = new Padding(14, 8, 10, 8), Margin = new Padding(0) };
-        var info2 = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, Margin = new Padding(0), BackColor = Theme.Surface };
+        var labels = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, Margin = new Padding(0), BackColor = Theme.Surface };
         title = new Label { Dock = DockStyle.Fill, AutoEllipsis = true, Font = Theme.Semibold, ForeColor = Theme.Text, UseMnemonic = false, Margin = new Padding(0), TextAlign = ContentAlignment.BottomLeft };
         info = new Label { Dock = DockStyle.Fill, AutoEllipsis = true, Font = Theme.Small, ForeColor = Theme.TextMuted, UseMnemonic = false, Margin = new Padding(0), TextAlign = ContentAlignment.TopLeft };
-        info2.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
-        info2.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
-        info2.Controls.Add(title, 0, 0);
-        info2.Controls.Add(info, 0, 1);
+        labels.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+        labels.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+        labels.Controls.Add(title, 0, 0);
+        labels.Controls.Add(info, 0, 1);
 
         var prev = new ModernButton("‹", ButtonKind.Ghost) { Margin = new Padding(0, 0, 4, 0) };
         var next = new ModernButton("›", ButtonKind.Ghost) { Margin = new Padding(0, 0, 12, 0) };
         var fit = new ModernButton("Fit", ButtonKind.Secondary) { Margin = new Padding(0, 0, 6, 0) };
         var actual = new ModernButton("100%", ButtonKind.Secondary) { Margin = new Padding(0, 0, 6, 0) };
-        var show = new ModernButton("Show in folder", ButtonKind.Ghost, "\uE838") { Margin = new Padding(0, 0, 6, 0) };
-        var close = new ModernButton("Close", ButtonKind.Ghost, "\uE894") { Margin = new Padding(0) };
+        var show = new ModernButton("Show in folder", ButtonKind.Ghost, Glyph.FolderOpen) { Margin = new Padding(0, 0, 6, 0) };
+        var close = new ModernButton("Close", ButtonKind.Ghost, Glyph.Clear) { Margin = new Padding(0) };
         buttons = new FlowLayoutPanel
         {
             Dock = DockStyle.Right,
@@ -57,7 +57,7 @@ internal sealed class PhotoViewer : Form
             BackColor = Theme.Surface,
         };
         buttons.Controls.AddRange([prev, next, fit, actual, show, close]);
-        bar.Controls.Add(info2);
+        bar.Controls.Add(labels);
         bar.Controls.Add(buttons);
 
         view = new ZoomView { Dock = DockStyle.Fill };

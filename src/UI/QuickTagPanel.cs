@@ -48,8 +48,8 @@ internal sealed class QuickTagPanel : Card
 
         noteLabel = Add(new WrapLabel("") { Margin = new Padding(0, 6, 0, 0) });
         preserve = Add(new ToggleSwitch("Keep the file's modified date", settings.PreserveModifiedTime) { Margin = new Padding(0, 6, 0, 4) });
-        saveButton = new ModernButton("Save tags", ButtonKind.Primary, "\uE74E");
-        revertButton = new ModernButton("Revert", ButtonKind.Ghost, "\uE7A7");
+        saveButton = new ModernButton("Save tags", ButtonKind.Primary, Glyph.Save);
+        revertButton = new ModernButton("Revert", ButtonKind.Ghost, Glyph.Undo);
         Add(UiFactory.Flow(saveButton, revertButton)).Padding = new Padding(0, 6, 0, 0);
 
         foreach (var box in new[] { date, title, subject, keywords, comment, author, gps })
@@ -128,8 +128,8 @@ internal sealed class QuickTagPanel : Card
         if (token != loadToken || IsDisposed) return;
 
         loaded = tags;
-        string details = File.Exists(file) ? FileOps.FormatSize(new FileInfo(file).Length) : "";
-        infoLabel.Text = (tags.Width > 0 ? $"{tags.Width}×{tags.Height}  ·  " : "") + details + "\n" + Path.GetDirectoryName(file);
+        string size = File.Exists(file) ? FileOps.FormatSize(new FileInfo(file).Length) : "";
+        infoLabel.Text = (tags.Width > 0 ? $"{tags.Width}×{tags.Height}  ·  " : "") + size + "\n" + Path.GetDirectoryName(file);
         Populate(tags);
     }
 
@@ -185,7 +185,7 @@ internal sealed class QuickTagPanel : Card
         var changes = new Dictionary<TagField, object?>();
         // Both sides are trimmed, so whitespace-only edits do not count as changes and stored
         // values are trimmed.
-        void Text(TagField f, InputBox box, string old) { if (box.Text.Trim() != old.Trim()) changes[f] = box.Text.Trim(); }
+        void CompareText(TagField f, InputBox box, string old) { if (box.Text.Trim() != old.Trim()) changes[f] = box.Text.Trim(); }
 
         var t = loaded;
         // An unread or read-only file never reports changes, so Dirty stays false and Save stays
@@ -198,11 +198,11 @@ internal sealed class QuickTagPanel : Card
             // Empty clears a wrong date; a date we couldn't parse is left alone rather than blanked.
             if (date.Text.Trim().Length == 0 || wantedDate is not null) changes[TagField.DateTaken] = wantedDate;
         }
-        Text(TagField.Title, title, t.Title);
-        Text(TagField.Subject, subject, t.Subject);
-        Text(TagField.Keywords, keywords, t.Keywords);
-        Text(TagField.Comment, comment, t.Comment);
-        Text(TagField.Author, author, t.Author);
+        CompareText(TagField.Title, title, t.Title);
+        CompareText(TagField.Subject, subject, t.Subject);
+        CompareText(TagField.Keywords, keywords, t.Keywords);
+        CompareText(TagField.Comment, comment, t.Comment);
+        CompareText(TagField.Author, author, t.Author);
         if (rating.Value != t.Rating) changes[TagField.Rating] = rating.Value;
 
         // The stored location is compared as text in the same format the box was filled with, so

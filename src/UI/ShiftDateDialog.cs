@@ -79,7 +79,7 @@ internal sealed class ShiftDateDialog : Form
         panel.Controls.Add(example);
 
         var buttons = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill, Margin = new Padding(0) };
-        var apply = new ModernButton("Shift dates", ButtonKind.Primary, "\uE823") { DialogResult = DialogResult.OK, Margin = new Padding(8, 0, 0, 0) };
+        var apply = new ModernButton("Shift dates", ButtonKind.Primary, Glyph.Clock) { DialogResult = DialogResult.OK, Margin = new Padding(8, 0, 0, 0) };
         var cancel = new ModernButton("Cancel", ButtonKind.Secondary, null) { DialogResult = DialogResult.Cancel, Margin = new Padding(0) };
         buttons.Controls.Add(apply);
         buttons.Controls.Add(cancel);
